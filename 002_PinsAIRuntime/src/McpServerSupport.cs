@@ -1,0 +1,60 @@
+using System.Buffers;
+using System.Globalization;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+
+namespace Pins.AI.Runtime; public sealed class McpClient:IAsyncDisposable{ private readonly HttpClient http; private readonly Uri endpoint; private readonly SemaphoreSlim serial=new(1,1); private string? session; private string protocol="2025-11-25"; private long sequence; public McpClient(Uri endpoint,string token,HttpMessageHandler? transport=null){ if(endpoint.Scheme!="http"||endpoint.Host!="127.0.0.1"||endpoint.UserInfo.Length!=0||endpoint.Fragment.Length!=0)throw new ArgumentException("MCP must use explicit loopback HTTP."); if(token.Length<32)throw new ArgumentException("Configure a private MCP bearer token."); this.endpoint=endpoint; http=new(transport??new HttpClientHandler{UseProxy=false,AllowAutoRedirect=false}){Timeout=TimeSpan.FromSeconds(15)}; http.DefaultRequestHeaders.Authorization=new("Bearer",token); http.DefaultRequestHeaders.Accept.ParseAdd("application/json"); http.DefaultRequestHeaders.Accept.ParseAdd("text/event-stream"); }
+ /// <summary>
+ /// Initialization runs only while no session exists. The server must both return a session id and
+ /// accept one of three protocol versions. The accepted version is stored before the initialized
+ /// notification, so that notification carries the agreed header.
+ /// </summary>
+ public async Task<JsonObject> DiscoverAsync(CancellationToken ct=default){ await serial.WaitAsync(ct); try{ if(session==null){ JsonObject result=await SendAsync("initialize",new JsonObject{["protocolVersion"]=protocol,["capabilities"]=new JsonObject(),["clientInfo"]=new JsonObject{["name"]="pins-ai",["version"]="0.2.0"}},ct); string? accepted=result["protocolVersion"]?.GetValue<string>(); if(accepted is not ("2025-11-25" or "2025-06-18" or "2025-03-26")||session==null)throw new AiUnavailableException("MCP initialization did not establish a supported session."); protocol=accepted; await SendAsync("notifications/initialized",null,ct,notification:true);} return await SendAsync("tools/list",null,ct); } finally{serial.Release();} }
+ /// <summary>
+ /// Cloning leaves the caller's arguments without a JSON parent, so they can be reused.
+ /// </summary>
+ internal async Task<JsonObject> CallAsync(string name,JsonObject arguments,CancellationToken ct){await serial.WaitAsync(ct);try{if(session==null)throw new AiUnavailableException("Discover MCP tools before calling them.");return await SendAsync("tools/call",new JsonObject{["name"]=name,["arguments"]=arguments.DeepClone()},ct);}finally{serial.Release();}}
+ /// <summary>
+ /// Each request gets its own 15-second limit linked to the caller's token. A 404 clears the
+ /// session so the next discovery starts over. Only an initialize reply may set the session id,
+ /// which must be 1 to 256 characters long. A notification answered with 202 returns an empty
+ /// object. Replies are capped at 256 KiB for tools/list and 64 KiB otherwise, and a reply must
+ /// echo this request's id.
+ /// </summary>
+ private async Task<JsonObject> SendAsync(string method,JsonObject? parameters,CancellationToken ct,bool notification=false){using var deadline=CancellationTokenSource.CreateLinkedTokenSource(ct);deadline.CancelAfter(TimeSpan.FromSeconds(15));ct=deadline.Token;long id=Interlocked.Increment(ref sequence);JsonObject payload=new(){["jsonrpc"]="2.0",["method"]=method};if(!notification)payload["id"]=id;if(parameters!=null)payload["params"]=parameters;using HttpRequestMessage request=new(HttpMethod.Post,endpoint){Content=new StringContent(payload.ToJsonString(),System.Text.Encoding.UTF8,"application/json")};request.Headers.Add("MCP-Protocol-Version",protocol);if(session!=null)request.Headers.Add("Mcp-Session-Id",session);using HttpResponseMessage response=await http.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,ct);if(response.StatusCode==System.Net.HttpStatusCode.NotFound)session=null;if(!response.IsSuccessStatusCode)throw new AiUnavailableException($"MCP transport returned HTTP {(int)response.StatusCode}; no automatic tool retries.");if(method=="initialize"&&response.Headers.TryGetValues("Mcp-Session-Id",out var ids)){string candidate=ids.Single();if(candidate.Length<1||candidate.Length>256)throw new AiUnavailableException("Invalid MCP session identifier.");session=candidate;}if(notification&&response.StatusCode==System.Net.HttpStatusCode.Accepted)return new();await using Stream stream=await response.Content.ReadAsStreamAsync(ct);using MemoryStream memory=new();byte[] buffer=new byte[4096];int read;int maxBytes=method=="tools/list"?262144:65536;while((read=await stream.ReadAsync(buffer,ct))!=0){if(memory.Length+read>maxBytes)throw new AiUnavailableException("MCP response exceeds its bounded size limit.");memory.Write(buffer,0,read);}if(JsonNode.Parse(memory.ToArray(),documentOptions:new(){MaxDepth=32})is not JsonObject message||message["jsonrpc"]?.GetValue<string>()!="2.0"||message["id"]?.GetValue<long>()!=id||message.ContainsKey("error"))throw new AiUnavailableException("Invalid or unsuccessful MCP response.");return message["result"] as JsonObject ?? throw new AiUnavailableException("MCP result must be an object.");}
+ /// <summary>
+ /// Ending the session is best effort. It has no cancellation token and relies on the 15-second
+ /// client timeout.
+ /// </summary>
+ public async ValueTask DisposeAsync(){if(session!=null)try{using HttpRequestMessage request=new(HttpMethod.Delete,endpoint);request.Headers.Add("Mcp-Session-Id",session);request.Headers.Add("MCP-Protocol-Version",protocol);using var response=await http.SendAsync(request);}catch(HttpRequestException){}catch(OperationCanceledException){}http.Dispose();serial.Dispose();}
+}
+public static class McpRigStateReader{public static async Task<RigContext> RefreshAsync(McpClient client,ToolGateway gateway,RigContext hostIdentity,TimeProvider? time=null,CancellationToken ct=default){JsonObject status=await gateway.QueryStateAsync(client,"get_status",new(),ct);JsonObject sequence=await gateway.QueryStateAsync(client,"get_sequence",new JsonObject{["max_depth"]=1},ct);return Parse(status,sequence,hostIdentity,time??TimeProvider.System);}
+ /// <summary>
+ /// Both inputs are copied by reparsing, so later changes to the caller's objects cannot reach this
+ /// snapshot. The equipment time may be at most 1 second ahead of the local clock and at most 10
+ /// seconds behind it. For example, a status stamped 11 seconds ago is refused. Any device
+ /// reporting an error refuses the whole snapshot. Only writable channels on a connected switch are
+ /// kept, so a duplicate channel index makes Add throw. Missing or mistyped fields surface as the
+ /// wrapped exceptions below.
+ /// </summary>
+ public static RigContext Parse(JsonObject status,JsonObject sequence,RigContext hostIdentity,TimeProvider time){try{status=JsonNode.Parse(status.ToJsonString())!.AsObject();sequence=JsonNode.Parse(sequence.ToJsonString())!.AsObject();if((status["isError"]?.GetValue<bool>()??false)||(sequence["isError"]?.GetValue<bool>()??false)||hostIdentity.DeviceIds==null||string.IsNullOrWhiteSpace(hostIdentity.StateRevision))throw new ArgumentException("Trusted host identity and successful state queries are required.");var timestamp=DateTimeOffset.Parse(status["time"]!.GetValue<string>(),CultureInfo.InvariantCulture);var skew=time.GetUtcNow()-timestamp;if(skew<-TimeSpan.FromSeconds(1)||skew>TimeSpan.FromSeconds(10))throw new ArgumentException("Equipment snapshot is stale or its clock is inconsistent.");bool sequenceRunning=status["sequence"]!["running"]!.GetValue<bool>(); if(sequence["initialized"]?.GetValue<bool>()!=true||sequence["running"]?.GetValue<bool>()!=sequenceRunning)throw new ArgumentException("Sequence state is uninitialized or inconsistent; mutation refused.");Dictionary<int,(double Min,double Max)> ranges=new();Dictionary<int,double> steps=new();Dictionary<int,SwitchCapability> capabilities=new();JsonArray devices=status["devices"]!.AsArray();if(devices.Count==0)throw new ArgumentException("Device status is unavailable.");foreach(JsonNode? device in devices){JsonObject properties=device!["properties"]!.AsObject();if(properties.ContainsKey("error"))throw new ArgumentException("Device status contains an error; mutation refused.");if(device["device"]!.GetValue<string>()=="switch"&&device["connected"]!.GetValue<bool>()){if(!hostIdentity.DeviceIds.TryGetValue("switch",out var switchId)||string.IsNullOrWhiteSpace(switchId))throw new ArgumentException("Verified switch hub identity is missing.");foreach(JsonNode? channel in properties["switches"]!.AsArray()){if(channel!["writable"]?.GetValue<bool>()==true){int index=channel["index"]!.GetValue<int>();double minimum=channel["min"]!.GetValue<double>(),maximum=channel["max"]!.GetValue<double>(),step=channel["step"]!.GetValue<double>();if(index<0||!double.IsFinite(minimum)||!double.IsFinite(maximum)||!double.IsFinite(step)||minimum>maximum||step<0)throw new ArgumentException("Invalid live switch capabilities.");ranges.Add(index,(minimum,maximum));steps.Add(index,step);capabilities.Add(index,new(switchId+"/channel-"+index,true,minimum,maximum,step,channel["name"]?.GetValue<string>()));}}}}return hostIdentity with{SequenceRunning=sequenceRunning,ObservedAt=time.GetUtcNow(),SwitchRanges=ranges,SwitchSteps=steps,SwitchCapabilities=capabilities};}catch(Exception ex)when(ex is InvalidOperationException or NullReferenceException or FormatException){throw new ArgumentException("Incomplete or invalid structured equipment state; mutation refused.",ex);}}}
+public sealed record SwitchCapability(string DeviceId,bool Writable,double Minimum,double Maximum,double Step,string? Name=null);
+public sealed record OperatorApproval(OperatorDecision Decision,string RequestId,string OperatorId,string RigId,string ChatId,string Tool,JsonObject ReviewedArguments,DateTimeOffset Expires);
+/// <summary>
+/// Names must match exactly. A missing name, a name shared by several channels, or a read-only
+/// channel is rejected rather than guessed.
+/// </summary>
+public static class OperatorArguments{public static int NamedSwitch(string name,IReadOnlyDictionary<int,SwitchCapability> channels){var matches=channels.Where(c=>c.Value.Name==name).ToArray();if(string.IsNullOrWhiteSpace(name)||matches.Length!=1||!matches[0].Value.Writable)throw new ArgumentException("Switch name is unknown, ambiguous or read-only; specify a verified writable channel.");return matches[0].Key;}
+ /// <summary>
+ /// The value must be digits, optionally with one dot or comma followed by more digits. Exponents,
+ /// bare separators and units do not match. For example, "1,5" becomes 1.5 and "-2" stays -2. A
+ /// regex timeout raises RegexMatchTimeoutException, not ArgumentException.
+ /// </summary>
+ public static double Decimal(string text){if(!Regex.IsMatch(text,@"^[+-]?\d+(?:[.,]\d+)?$",RegexOptions.CultureInvariant,TimeSpan.FromMilliseconds(50))||!double.TryParse(text.Replace(',','.'),NumberStyles.AllowLeadingSign|NumberStyles.AllowDecimalPoint,CultureInfo.InvariantCulture,out double value)||!double.IsFinite(value))throw new ArgumentException("An explicit decimal value is required; clarify ambiguous units or separators.");return value;}
+ /// <summary>
+ /// An omitted wait_seconds counts as equal to a proposed literal 0, but "0.0" does not. Draft-only
+ /// mode never allows start_sequence. The requested object is cloned, so the caller's object stays
+ /// unmodified.
+ /// </summary>
+ public static void MatchIntent(string proposedTool,JsonObject proposed,string requestedTool,JsonObject requested,bool draftOnly=false){requested=(JsonObject)requested.DeepClone();if(!requested.ContainsKey("wait_seconds")&&proposed["wait_seconds"]?.ToJsonString()=="0")requested["wait_seconds"]=0;if((draftOnly&&proposedTool=="start_sequence")||proposedTool!=requestedTool||!JsonNode.DeepEquals(proposed,requested))throw new ArgumentException("Proposal differs from the operator's exact structured intent; clarify instead of substituting.");}
+}
