@@ -4,7 +4,7 @@ using System.Runtime;
 namespace Pins.AI.Runtime;
 
 public sealed record ChatMessage(string Role, string Content);
-public sealed record ChatRequest(ChatMessage[] Messages, string? Locale = null);
+public sealed record ChatRequest(ChatMessage[] Messages, string? Locale = null, bool Stream = false, string? Model = null);
 public sealed record TokenChunk(string Text, bool Done = false, object? Timings = null);
 public sealed record MemorySample(long AvailableMiB, long ResidentMiB, long SwapMiB);
 public sealed record AiStatus(

@@ -30,10 +30,13 @@ public sealed class LlamaRuntime : IAsyncDisposable
     private Process? process;
     private Uri? endpoint;
     private string? runtimeKeyFile;
-    private int state = (int)ModelState.Disabled;
+    private int state = (int)ModelState.Unloaded;
     private string? error;
     private bool disposed;
     public AiConfiguration Configuration { get; private set; }
+    public OperationalEvents Events { get; } = new();
+    /// <summary>Set by the MCP chat service once it is constructed; LocalChatAsync runs through it.</summary>
+    internal McpChatService? McpChat { get; set; }
 
     public LlamaRuntime(AiConfiguration configuration, string dataDirectory)
     {
@@ -41,7 +44,7 @@ public sealed class LlamaRuntime : IAsyncDisposable
         Configuration = configuration;
         this.dataDirectory = dataDirectory;
         Directory.CreateDirectory(dataDirectory);
-        if (!OperatingSystem.IsLinux()) state = (int)ModelState.Unsupported;
+        if (!OperatingSystem.IsLinux()) state = (int)ModelState.Unavailable;
     }
 
     private int? Pid
@@ -58,6 +61,11 @@ public sealed class LlamaRuntime : IAsyncDisposable
         Configuration.Enabled, Configuration.ModelId, Pid, error, LinuxMemory.Read(Pid), false, false,
         "informational-text-only", "0.1.0");
     public string[] Diagnostics => logs.ToArray();
+    /// <summary>The model id while the engine is up, else null.</summary>
+    public string? LoadedModel => Pid is not null && (ModelState)Volatile.Read(ref state) is ModelState.Ready or ModelState.Busy ? Configuration.ModelId : null;
+    public bool Active => Pid is not null;
+    /// <summary>Whether a load or generation holds the operation gate.</summary>
+    public bool Busy => operation.CurrentCount == 0;
     private void SetState(ModelState value) => Volatile.Write(ref state, (int)value);
 
     public async Task InitializeAsync(CancellationToken ct = default)
@@ -141,12 +149,14 @@ public sealed class LlamaRuntime : IAsyncDisposable
                 await Task.Delay(200, startup.Token);
             }
             SetState(ModelState.Ready);
+            Events.Record(LogLevel.Information, $"Engine ready: {Configuration.ModelId}.");
         }
         catch (Exception failure)
         {
             // ??= keeps a message the monitor already set, such as the RAM cutoff, instead of the
             // generic exit or cancel text.
             error ??= failure is OperationCanceledException ? "Model load was cancelled or timed out." : failure.Message;
+            Events.Record(LogLevel.Error, "Engine load failed: " + error);
             await CleanupProcessAsync(); SetState(ModelState.Failed); throw;
         }
     }
@@ -183,8 +193,22 @@ public sealed class LlamaRuntime : IAsyncDisposable
         catch (InvalidOperationException) { }
     }
 
+    /// <summary>The allowed topics scope the answer in the system prompt.</summary>
+    public IAsyncEnumerable<TokenChunk> GenerateAsync(ChatMessage[] messages, string[] topics, CancellationToken ct = default) =>
+        GenerateAsync(new ChatRequest(messages), ct, TopicScope(topics));
+
+    public async Task<string> CompleteAsync(ChatMessage[] messages, string[] topics, CancellationToken ct = default)
+    {
+        var text = new StringBuilder();
+        await foreach (var chunk in GenerateAsync(messages, topics, ct)) text.Append(chunk.Text);
+        return text.ToString();
+    }
+
+    private static string TopicScope(string[] topics) =>
+        topics is { Length: > 0 } && !topics.Any(string.IsNullOrWhiteSpace) ? " Allowed topics: " + string.Join(", ", topics) + ". Decline anything else." : throw new ArgumentException("Allow at least one topic.");
+
     public async IAsyncEnumerable<TokenChunk> GenerateAsync(ChatRequest request,
-        [EnumeratorCancellation] CancellationToken ct = default)
+        [EnumeratorCancellation] CancellationToken ct = default, string? scope = null)
     {
         ChatPolicy.Validate(request);
         // A zero wait makes a concurrent caller get AiBusyException instead of queueing behind the
@@ -201,6 +225,7 @@ public sealed class LlamaRuntime : IAsyncDisposable
             SetState(ModelState.Busy);
             string system = "You are the local PINS astronomy information assistant. Answer briefly in the language of the latest user message, using caller locale only if ambiguous. No MCP server or equipment tools are available. You cannot inspect equipment, connect a camera, save or run a sequence, slew, park, or change power. Never claim that you performed an action or read live equipment state. Explain unavailable operations clearly. Never output tool calls. Give at most three short sentences. Do not output private reasoning.";
             if (!string.IsNullOrWhiteSpace(request.Locale)) system += " Caller locale: " + request.Locale;
+            system += scope;
             var messages = new List<ChatMessage> { new("system", system) };
             messages.AddRange(request.Messages);
             // Information-only generation never invokes the MCP/tool path, so a
@@ -255,9 +280,51 @@ public sealed class LlamaRuntime : IAsyncDisposable
             // The next request must reload and gets a new key.
             if (!completed) await CleanupProcessAsync();
             if (error is not null) SetState(ModelState.Failed);
-            else SetState(completed && Pid is not null ? ModelState.Ready : ModelState.Disabled);
+            else SetState(completed && Pid is not null ? ModelState.Ready : ModelState.Unloaded);
             operation.Release();
         }
+    }
+
+    /// <summary>
+    /// One turn of a session-keyed MCP chat; the engine is loaded as GenerateAsync loads it, once
+    /// the turn's request has been checked.
+    /// </summary>
+    public async Task<JsonObject> LocalChatAsync(string session, long version, string message, string topic, CancellationToken ct = default)
+    {
+        var chat = McpChat ?? throw new AiUnavailableException("MCP chat is not enabled.");
+        if (!await operation.WaitAsync(0, ct)) throw new AiBusyException();
+        using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(ct, stop.Token);
+        lifetime.CancelAfter(TimeSpan.FromSeconds(Configuration.InferenceTimeoutSeconds));
+        bool loaded = false;
+        try
+        {
+            return await chat.TurnAsync(session, version, message, topic, async body =>
+            {
+                // Loaded once per turn: a second EnsureLoadedAsync would find Busy and restart the engine.
+                if (!loaded) { await EnsureLoadedAsync(lifetime.Token); SetState(ModelState.Busy); loaded = true; }
+                body["model"] = Configuration.ModelId; body["max_tokens"] = Configuration.MaxOutputTokens; body["temperature"] = Configuration.Temperature;
+                return await RuntimeJsonAsync("v1/chat/completions", body, lifetime.Token);
+            }, lifetime.Token);
+        }
+        finally
+        {
+            if (error is not null) SetState(ModelState.Failed);
+            else SetState(Pid is not null ? ModelState.Ready : ModelState.Unloaded);
+            operation.Release();
+        }
+    }
+
+    /// <summary>
+    /// Applies the text of config.json at once. Malformed JSON or invalid values are an
+    /// ArgumentException and change nothing.
+    /// </summary>
+    public async Task<AiConfiguration> SwitchPreferenceAsync(string json, CancellationToken ct = default)
+    {
+        AiConfiguration candidate;
+        try { candidate = JsonSerializer.Deserialize<AiConfiguration>(json, AiConfiguration.Json) ?? throw new ArgumentException("Configuration is empty."); }
+        catch (JsonException invalid) { throw new ArgumentException("Configuration is not valid JSON: " + invalid.Message, invalid); }
+        await ReconfigureAsync(candidate, ct);
+        return candidate;
     }
 
     private async Task<JsonObject> RuntimeJsonAsync(string route, JsonObject body, CancellationToken ct)
@@ -317,8 +384,9 @@ public sealed class LlamaRuntime : IAsyncDisposable
         // Cancelling first makes any request holding operation unwind and release it. Waiting
         // first would block until that request's own timeout.
         await stop.CancelAsync(); await operation.WaitAsync();
+        if (process is not null) Events.Record(LogLevel.Information, "Engine stopped.");
         // A cancelled source would cancel every later load, so it is replaced with a fresh one.
-        try { await CleanupProcessAsync(); stop.Dispose(); stop = new(); error = null; SetState(OperatingSystem.IsLinux() ? ModelState.Disabled : ModelState.Unsupported); }
+        try { await CleanupProcessAsync(); stop.Dispose(); stop = new(); error = null; SetState(OperatingSystem.IsLinux() ? ModelState.Unloaded : ModelState.Unavailable); }
         finally { operation.Release(); }
     }
 
