@@ -6,7 +6,7 @@ set -euo pipefail
 repo=$(cd "$(dirname "$0")/.." && pwd)
 run=${PINS_RUN_DIR:-$repo/.run}
 api_port=${API_PORT:-8790} chat_port=${CHAT_PORT:-8791} mcp_port=${MCP_PORT:-8792}
-dotnet build "$repo/PinsAI.slnx" -c Release -v quiet -nologo -clp:ErrorsOnly >&2
+dotnet build "$repo/PinsAI.slnx" -c Release -v quiet -nologo -tl:off "-clp:ErrorsOnly;NoSummary" >&2
 bin() { echo "$repo/stubs/$1/bin/Release/net10.0"; }
 export XDG_DATA_HOME=$run/data
 export PINS_MCP_TOKEN=${PINS_MCP_TOKEN:-$(od -An -N24 -tx1 /dev/urandom | tr -d ' \n')}

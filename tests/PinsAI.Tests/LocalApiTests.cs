@@ -43,14 +43,13 @@ public sealed class LocalApiTests(Rig rig)
         using var response = await rig.Api.GetAsync("v1/events", HttpCompletionOption.ResponseHeadersRead);
         using var reader = new StreamReader(await response.Content.ReadAsStreamAsync());
         using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        async Task<string> NextAsync(string name) { string? line; while ((line = await reader.ReadLineAsync(deadline.Token)) != "event: " + name) Assert.NotNull(line); return (await reader.ReadLineAsync(deadline.Token))!; }
+        async Task<string> NextAsync(string name) { string? line; while ((line = await reader.ReadLineAsync(deadline.Token)) != "event: " + name) Assert.NotNull(line); return (await reader.ReadLineAsync(deadline.Token))![6..]; }
         Assert.Contains("\"loaded\":\"pins-ai\"", await NextAsync("status"));
-        string recent;
-        do recent = await NextAsync("log"); while (!recent.Contains("Engine ready"));
-        // Reloading the unchanged file stops and starts the engine: live events.
+        // The oldest recent event is the preload's; reloading the unchanged file then records live ones.
+        Assert.Equal("Engine ready: pins-ai.", JsonNode.Parse(await NextAsync("log"))!["message"]!.GetValue<string>());
+        var reloaded = DateTimeOffset.UtcNow;
         Assert.Equal(HttpStatusCode.OK, (await rig.Api.PostAsync("v1/load", null)).StatusCode);
-        string live;
-        do live = await NextAsync("log"); while (!live.Contains("Engine stopped"));
+        while (JsonNode.Parse(await NextAsync("log"))!["time"]!.GetValue<DateTimeOffset>() < reloaded) { }
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Text.Json.Nodes;
 
@@ -32,7 +31,7 @@ public sealed class McpChatTests(Rig rig)
     [Fact]
     public async Task Chat_turn_reads_the_rig_through_get_status()
     {
-        var engine = Process.GetProcessesByName("LlamaServer").Single().Id;
+        var engine = Rig.Engines().Single();
         var turn = await Rig.JsonAsync(await TurnAsync("status", 0, "get_status"));
         Assert.Equal(1, turn["version"]!.GetValue<long>());
         var reply = turn["reply"]!.GetValue<string>();
@@ -43,7 +42,7 @@ public sealed class McpChatTests(Rig rig)
         Assert.Equal(2, turn["version"]!.GetValue<long>());
         Assert.Contains("\"raHours\":5.5881", turn["reply"]!.GetValue<string>());
         // Tool rounds run on the engine the turn loaded; none restarts it.
-        Assert.Equal(engine, Process.GetProcessesByName("LlamaServer").Single().Id);
+        Assert.Equal(engine, Rig.Engines().Single());
     }
 
     [Fact]

@@ -33,6 +33,9 @@ public sealed class Rig : IAsyncLifetime
 
     public static string Stub(string name) => Path.Combine(Root, "stubs", name, "bin", Output.Parent!.Name, Output.Name, name);
 
+    /// <summary>Running engine stand-ins; a killed one that is not reaped yet is a zombie and does not count.</summary>
+    public static int[] Engines() => Process.GetProcessesByName("LlamaServer").Where(p => { try { return !File.ReadAllText($"/proc/{p.Id}/stat").Contains(") Z "); } catch (IOException) { return false; } }).Select(p => p.Id).ToArray();
+
     public static int FreePort() { var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start(); var port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop(); return port; }
 
     /// <summary>A configuration that loads the engine stand-in through the shipped launcher.</summary>

@@ -36,7 +36,9 @@ public sealed class RuleTests
         Assert.False(LinuxMemory.WithinBudget(limits, new(4096, 1025, 0)));
         Assert.False(LinuxMemory.WithinBudget(limits, new(4096, 0, 1)));
         using var reader = new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes("data: a\r\n\nlast")));
-        Assert.Equal(["data: a", "", "last", null], [await LlamaRuntime.ReadBoundedLineAsync(reader, 8, default), await LlamaRuntime.ReadBoundedLineAsync(reader, 8, default), await LlamaRuntime.ReadBoundedLineAsync(reader, 8, default), await LlamaRuntime.ReadBoundedLineAsync(reader, 8, default)]);
+        var lines = new List<string?>();
+        for (int i = 0; i < 4; i++) lines.Add(await LlamaRuntime.ReadBoundedLineAsync(reader, 8, default));
+        Assert.Equal(new List<string?> { "data: a", "", "last", null }, lines);
         using var endless = new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes("123456789\n")));
         await Assert.ThrowsAsync<AiUnavailableException>(() => LlamaRuntime.ReadBoundedLineAsync(endless, 8, default));
     }
