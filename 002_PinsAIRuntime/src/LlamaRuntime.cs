@@ -204,7 +204,7 @@ public sealed class LlamaRuntime : IAsyncDisposable
         return text.ToString();
     }
 
-    private static string TopicScope(string[] topics) =>
+    internal static string TopicScope(string[] topics) =>
         topics is { Length: > 0 } && !topics.Any(string.IsNullOrWhiteSpace) ? " Allowed topics: " + string.Join(", ", topics) + ". Decline anything else." : throw new ArgumentException("Allow at least one topic.");
 
     public async IAsyncEnumerable<TokenChunk> GenerateAsync(ChatRequest request,

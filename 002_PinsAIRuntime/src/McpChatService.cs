@@ -90,7 +90,7 @@ public sealed class McpChatService : IAsyncDisposable
         // At most three rounds of tool calls; the fourth request offers no tools and must answer.
         for (int round = 0; ; round++)
         {
-            var messages = new JsonArray { new JsonObject { ["role"] = "system", ["content"] = ChatPolicy.McpSystemPrompt(null) + $" Allowed topics: {topic}. Decline anything else." } };
+            var messages = new JsonArray { new JsonObject { ["role"] = "system", ["content"] = ChatPolicy.McpSystemPrompt(null) + LlamaRuntime.TopicScope([topic]) } };
             foreach (var item in session.History.Concat(turn)) messages.Add(item!.DeepClone());
             var body = new JsonObject { ["messages"] = messages, ["stream"] = false, ["chat_template_kwargs"] = new JsonObject { ["enable_thinking"] = false } };
             if (round < 3) body["tools"] = tools.DeepClone();
