@@ -30,6 +30,11 @@ public sealed class EngineTests
             Assert.Equal("Temperature must be within 0–2.", (await Assert.ThrowsAsync<ArgumentException>(() => runtime.ReconfigureAsync(new AiConfiguration { Temperature = 3 }))).Message);
             Assert.Equal(configuration.ModelPath, runtime.Configuration.ModelPath);
             await runtime.LoadAsync();
+            // Past the resident-memory limit the monitor stops the engine, during or after startup.
+            await runtime.ReconfigureAsync(new AiConfiguration { ModelPath = configuration.ModelPath, ModelSha256 = configuration.ModelSha256, RuntimePath = configuration.RuntimePath, LazyLoad = true, MaxResidentMemoryMiB = 10 });
+            try { await runtime.LoadAsync(); } catch (AiUnavailableException) { }
+            for (int i = 0; i < 50 && runtime.Status.State != "failed"; i++) await Task.Delay(100);
+            Assert.Equal(("failed", "AI stopped: physical RAM, resident-memory, or process-swap safeguard exceeded.", before), (runtime.Status.State, runtime.Status.Error, await EnginesAsync(before)));
         }
         Assert.Equal(before, await EnginesAsync(before));
         Directory.Delete(directory, true);
