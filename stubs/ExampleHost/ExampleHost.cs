@@ -9,11 +9,12 @@ using NINA.Profile.Interfaces;
 
 using var container = ExampleHost.Compose(ExampleHost.Profiles());
 var plugin = container.GetExportedValue<IPluginManifest>()!;
-await plugin.Initialize();
+// A stop asked for while Initialize runs is held until it returns, then Teardown runs as usual.
 var stop = new TaskCompletionSource();
 using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, signal => { signal.Cancel = true; stop.TrySetResult(); });
 using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, signal => { signal.Cancel = true; stop.TrySetResult(); });
 _ = Task.Run(() => { while (Console.In.ReadLine() is not null) { } stop.TrySetResult(); });
+await plugin.Initialize();
 await stop.Task;
 await plugin.Teardown();
 
