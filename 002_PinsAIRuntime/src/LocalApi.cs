@@ -143,13 +143,18 @@ public sealed class LocalApi : IAsyncDisposable
 
             break;
         default:context.Response.StatusCode=404;break;
-    }}catch(OperationCanceledException){}catch(ArgumentException ex){await JsonAsync(context,400,new{error=new{message=ex.Message}});}catch(Exception ex){runtime.Events.Record(LogLevel.Error,$"Local API request failed: {ex.Message}");await JsonAsync(context,500,new{error=new{message="Local inference request failed."}});}finally{context.Response.Close();}}
+    }}catch(OperationCanceledException){}catch(ArgumentException ex){if(!Streaming(context.Response))await JsonAsync(context,400,new{error=new{message=ex.Message}});}catch(Exception ex){runtime.Events.Record(LogLevel.Error,$"Local API request failed: {ex.Message}");if(!Streaming(context.Response))await JsonAsync(context,500,new{error=new{message="Local inference request failed."}});}finally{context.Response.Close();}}
     /// <summary>
     /// The 16 KiB (16,384-byte) cap is checked against the declared length and again against the
     /// bytes actually read, since a chunked body reports -1. The whole read must finish within 10
-    /// seconds. A body that is the JSON literal null becomes a 400.
+    /// seconds. A body that is the JSON literal null, malformed or late becomes a 400.
     /// </summary>
-    private static async Task<ChatRequest> ReadChatAsync(HttpListenerRequest request,CancellationToken ct){if(request.ContentLength64>16*1024)throw new ArgumentException("Request is too large.");if(request.ContentType?.StartsWith("application/json",StringComparison.OrdinalIgnoreCase)!=true)throw new ArgumentException("Content-Type must be application/json.");using CancellationTokenSource deadline=CancellationTokenSource.CreateLinkedTokenSource(ct);deadline.CancelAfter(TimeSpan.FromSeconds(10));using MemoryStream content=new();byte[] buffer=new byte[4096];int count;while((count=await request.InputStream.ReadAsync(buffer,deadline.Token))!=0){if(content.Length+count>16*1024)throw new ArgumentException("Request is too large.");await content.WriteAsync(buffer.AsMemory(0,count),deadline.Token);}return JsonSerializer.Deserialize<ChatRequest>(content.ToArray(),AiConfiguration.Json)??throw new ArgumentException("Empty chat request.");}
+    private static async Task<ChatRequest> ReadChatAsync(HttpListenerRequest request,CancellationToken ct){if(request.ContentLength64>16*1024)throw new ArgumentException("Request is too large.");if(request.ContentType?.StartsWith("application/json",StringComparison.OrdinalIgnoreCase)!=true)throw new ArgumentException("Content-Type must be application/json.");using CancellationTokenSource deadline=CancellationTokenSource.CreateLinkedTokenSource(ct);deadline.CancelAfter(TimeSpan.FromSeconds(10));using MemoryStream content=new();byte[] buffer=new byte[4096];int count;try{while((count=await request.InputStream.ReadAsync(buffer,deadline.Token))!=0){if(content.Length+count>16*1024)throw new ArgumentException("Request is too large.");await content.WriteAsync(buffer.AsMemory(0,count),deadline.Token);}return JsonSerializer.Deserialize<ChatRequest>(content.ToArray(),AiConfiguration.Json)??throw new ArgumentException("Empty chat request.");}catch(OperationCanceledException)when(!ct.IsCancellationRequested){throw new ArgumentException("Request body did not arrive within 10 seconds.");}catch(JsonException ex){throw new ArgumentException("Malformed chat request.",ex);}}
+    /// <summary>
+    /// HttpListener sends status and headers with the first body write, so once an event stream has
+    /// begun an error can no longer become a JSON reply; the stream just ends without [DONE].
+    /// </summary>
+    internal static bool Streaming(HttpListenerResponse response)=>response.ContentType?.StartsWith("text/event-stream",StringComparison.Ordinal)==true;
     private async Task JsonAsync(HttpListenerContext context,int status,object value){byte[] body=JsonSerializer.SerializeToUtf8Bytes(value,AiConfiguration.Json);context.Response.StatusCode=status;context.Response.ContentType="application/json; charset=utf-8";context.Response.ContentLength64=body.Length;await context.Response.OutputStream.WriteAsync(body,shutdown.Token);}
     /// <summary>
     /// Events use Web defaults (camelCase), not AiConfiguration.Json. The 3-second timeout ends the

@@ -291,12 +291,12 @@ public sealed class McpChatApi : IAsyncDisposable
         catch(ArgumentException ex)
         {
             // Error bodies here are a plain string, not LocalApi's nested error object.
-            await JsonAsync(context,400,new{error=ex.Message});
+            if(!LocalApi.Streaming(context.Response))await JsonAsync(context,400,new{error=ex.Message});
         }
         catch(Exception ex)
         {
             runtime.Events.Record(LogLevel.Error,"MCP chat request failed: "+ex.Message);
-            await JsonAsync(context,500,new{error="MCP chat request failed."});
+            if(!LocalApi.Streaming(context.Response))await JsonAsync(context,500,new{error="MCP chat request failed."});
         }
         finally
         {
@@ -316,17 +316,31 @@ public sealed class McpChatApi : IAsyncDisposable
         using MemoryStream memory=new();
         byte[] buffer=new byte[4096];
         int read;
-        while((read=await request.InputStream.ReadAsync(buffer,deadline.Token))!=0)
+        try
         {
-            if(memory.Length+read>32*1024)throw new ArgumentException("Request exceeds 32 KiB.");
-            memory.Write(buffer,0,read);
+            while((read=await request.InputStream.ReadAsync(buffer,deadline.Token))!=0)
+            {
+                if(memory.Length+read>32*1024)throw new ArgumentException("Request exceeds 32 KiB.");
+                memory.Write(buffer,0,read);
+            }
+        }
+        catch(OperationCanceledException)when(!ct.IsCancellationRequested)
+        {
+            throw new ArgumentException("Request body did not arrive within 10 seconds.");
         }
 
-        // Nesting deeper than 24 levels is rejected. A body that is the JSON literal null becomes
-        // "Expected JSON object."
-        JsonObject value=JsonNode.Parse(memory.ToArray(),documentOptions:new JsonDocumentOptions{MaxDepth=24})?.AsObject()
-            ?? throw new ArgumentException("Expected JSON object.");
-        return value;
+        // Nesting deeper than 24 levels and malformed JSON are rejected. A body that is the JSON
+        // literal null or not an object becomes "Expected JSON object."
+        try
+        {
+            JsonObject value=JsonNode.Parse(memory.ToArray(),documentOptions:new JsonDocumentOptions{MaxDepth=24}) as JsonObject
+                ?? throw new ArgumentException("Expected JSON object.");
+            return value;
+        }
+        catch(JsonException ex)
+        {
+            throw new ArgumentException("Malformed JSON.",ex);
+        }
     }
 
     private static async Task JsonAsync(HttpListenerContext context,int status,object body)

@@ -1,7 +1,28 @@
 using System.Net;
+using System.Text;
 using System.Text.Json.Nodes;
 
 namespace Pins.AI.Tests;
+
+/// <summary>An MCP server that answers in event streams and turns down the first handshake's protocol version.</summary>
+sealed class EventStreamServer : HttpMessageHandler
+{
+    public readonly List<string> Methods = [];
+
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+    {
+        if (request.Method == HttpMethod.Delete) return new(HttpStatusCode.OK);
+        var call = JsonNode.Parse(await request.Content!.ReadAsStringAsync(ct))!;
+        var method = call["method"]!.GetValue<string>();
+        Methods.Add(method);
+        if (method.StartsWith("notifications/")) return new(HttpStatusCode.Accepted);
+        var result = method == "initialize" ? new JsonObject { ["protocolVersion"] = Methods.Count == 1 ? "2024-11-05" : "2025-06-18" } : new JsonObject { ["tools"] = new JsonArray() };
+        var reply = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = call["id"]!.DeepClone(), ["result"] = result };
+        var response = new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent($"event: message\r\ndata: {{\"jsonrpc\":\"2.0\",\"method\":\"notifications/message\"}}\r\n\r\nevent: message\r\ndata: {reply.ToJsonString()}\r\n\r\n", Encoding.UTF8, "text/event-stream") };
+        if (method == "initialize") response.Headers.Add("Mcp-Session-Id", "session-" + Methods.Count);
+        return response;
+    }
+}
 
 [Collection("rig")]
 public sealed class McpChatTests(Rig rig)
@@ -43,6 +64,16 @@ public sealed class McpChatTests(Rig rig)
         Assert.Contains("\"raHours\":5.5881", turn["reply"]!.GetValue<string>());
         // Tool rounds run on the engine the turn loaded; none restarts it.
         Assert.Equal(engine, Rig.Engines().Single());
+    }
+
+    [Fact]
+    public async Task Discovery_reads_event_stream_replies_and_starts_over_after_a_refused_handshake()
+    {
+        var server = new EventStreamServer();
+        await using var client = new McpClient(new("http://127.0.0.1:9/mcp"), new string('t', 32), server);
+        Assert.Equal("MCP initialization did not establish a supported session.", (await Assert.ThrowsAsync<AiUnavailableException>(() => client.DiscoverAsync())).Message);
+        Assert.Empty((await client.DiscoverAsync())["tools"]!.AsArray());
+        Assert.Equal(["initialize", "initialize", "notifications/initialized", "tools/list"], server.Methods);
     }
 
     [Fact]
