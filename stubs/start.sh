@@ -17,7 +17,7 @@ chmod 700 "$XDG_DATA_HOME/pins-ai"
 cat >"$XDG_DATA_HOME/pins-ai/config.json" <<JSON
 {"enabled":true,"lazyLoad":false,"modelId":"stand-in","modelPath":"$run/model.gguf",
  "modelSha256":"$(sha256sum "$run/model.gguf" | cut -d' ' -f1)",
- "runtimePath":"$(bin LlamaServer)/LlamaServer","launcherPath":"$repo/002_PinsAIRuntime/launcher/pins-ai-launcher",
+ "runtimePath":"$(bin LlamaServer)/LlamaServer","launcherPath":"$repo/PinsAIRuntime/launcher/pins-ai-launcher",
  "contextTokens":4096,"threads":2,"temperature":0.2,"maxOutputTokens":512,"startupTimeoutSeconds":60,"inferenceTimeoutSeconds":60,
  "minAvailableMemoryMiB":256,"maxResidentMemoryMiB":4096,"maxProcessSwapMiB":256,"maxTemperatureC":85,"logLevel":"Information",
  "apiPort":$api_port,"mcpChatEnabled":true,"mcpChatPort":$chat_port,"mcpEndpoint":"http://127.0.0.1:$mcp_port/mcp",
