@@ -74,9 +74,9 @@ public sealed class AiPlugin : PluginBase
         // The hex digest is always 64 characters. The material starts with the per-process
         // instance value, so the same profile and settings give the same id only until the plugin
         // is loaded again.
-        var clientId = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(material)));
+        var fingerprint = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(material)));
         return new RigContext(profile.Id.ToString(), chatId, false, DateTimeOffset.UtcNow,
-            new Dictionary<int, (double, double)>(), null, clientId, ids, null);
+            new Dictionary<int, (double, double)>(), null, fingerprint, ids, null);
     }
 
     public override async Task Initialize()

@@ -96,16 +96,16 @@ public sealed class ToolGateway
         }
         if (name == "save_sequence")
         {
-            var name_ = arguments["name"]!.GetValue<string>().Trim();
+            var sequenceName = arguments["name"]!.GetValue<string>().Trim();
             // Only one trailing ".json" is stripped. For example, "M31 .json" is checked as "M31".
             // The checks apply to this normalized copy, while the arguments are forwarded
             // unchanged.
-            if (name_.EndsWith(".json", StringComparison.OrdinalIgnoreCase)) name_ = name_[..^5].TrimEnd();
+            if (sequenceName.EndsWith(".json", StringComparison.OrdinalIgnoreCase)) sequenceName = sequenceName[..^5].TrimEnd();
             // char.IsLetterOrDigit accepts any Unicode letter or digit. The other characters
             // allowed are space, '-', '_' and '.'.
-            if (name_.Length is < 1 or > 100 || name_.StartsWith('.') || name_.EndsWith('.') || name_.Any(c => !char.IsLetterOrDigit(c) && !" -_.".Contains(c)))
+            if (sequenceName.Length is < 1 or > 100 || sequenceName.StartsWith('.') || sequenceName.EndsWith('.') || sequenceName.Any(c => !char.IsLetterOrDigit(c) && !" -_.".Contains(c)))
                 throw new ArgumentException("Unsafe sequence filename.");
-            if (name_.EndsWith(".template", StringComparison.OrdinalIgnoreCase))
+            if (sequenceName.EndsWith(".template", StringComparison.OrdinalIgnoreCase))
                 throw new ArgumentException("Sequence names ending in .template are reserved.");
         }
     }
@@ -177,8 +177,8 @@ public sealed class ToolGateway
             if (!Reads.Contains(name) && (!currentProposals || context.SequenceRunning && name is not ("stop_all" or "stop_sequence" or "cancel_job" or "secure_observatory") || name == "set_switch" && context.SwitchCapabilities?.Values.Any(c => c.Writable) != true)) continue;
             // Works on a clone because catalog entries are the audited originals hashed at
             // execution time.
-            var terminalProjection = t.DeepClone();
-            var schema = terminalProjection["inputSchema"]!.AsObject();
+            var exposed = t.DeepClone();
+            var schema = exposed["inputSchema"]!.AsObject();
             foreach (var f in new[] { "force", "skip_validation", "overwrite", "abandon", "close_dome_without_mount" })
                 schema["properties"]!.AsObject().Remove(f);
             // Advertises the same five-second cap that Validate enforces and the zero default that
@@ -190,7 +190,7 @@ public sealed class ToolGateway
             if (name == "plan_targets" && schema["properties"]?["targets"]?["items"]?["properties"] is JsonObject items)
                 foreach (var coordinate in new[] { "ra", "dec" })
                     if (items[coordinate]?["anyOf"] is JsonArray variants) items[coordinate] = variants.First(v => v?["type"]?.GetValue<string>() == "number")!.DeepClone();
-            tools.Add(terminalProjection);
+            tools.Add(exposed);
         }
         return new JsonObject { ["tools"] = tools };
     }
