@@ -1,6 +1,4 @@
 using System.Globalization;
-using System.IO;
-using System.Linq;
 
 namespace Pins.AI.Runtime;
 
@@ -54,6 +52,6 @@ public static class LinuxMemory
     {
         return sample.AvailableMiB >= config.MinAvailableMemoryMiB
             && sample.ResidentMiB <= config.MaxResidentMemoryMiB
-            && !(sample.SwapMiB > config.MaxProcessSwapMiB);
+            && sample.SwapMiB <= config.MaxProcessSwapMiB;
     }
 }

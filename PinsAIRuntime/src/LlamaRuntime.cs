@@ -223,7 +223,7 @@ public sealed class LlamaRuntime : IAsyncDisposable
         {
             await EnsureLoadedAsync(lifetime.Token);
             SetState(ModelState.Busy);
-            string system = "You are the local PINS astronomy information assistant. Answer briefly in the language of the latest user message, using caller locale only if ambiguous. No MCP server or equipment tools are available. You cannot inspect equipment, connect a camera, save or run a sequence, slew, park, or change power. Never claim that you performed an action or read live equipment state. Explain unavailable operations clearly. Never output tool calls. Give at most three short sentences. Do not output private reasoning.";
+            string system = ChatPolicy.SystemPrompt;
             if (!string.IsNullOrWhiteSpace(request.Locale)) system += " Caller locale: " + request.Locale;
             system += scope;
             var messages = new List<ChatMessage> { new("system", system) };

@@ -333,9 +333,8 @@ public sealed class McpChatApi : IAsyncDisposable
         // literal null or not an object becomes "Expected JSON object."
         try
         {
-            JsonObject value=JsonNode.Parse(memory.ToArray(),documentOptions:new JsonDocumentOptions{MaxDepth=24}) as JsonObject
+            return JsonNode.Parse(memory.ToArray(),documentOptions:new JsonDocumentOptions{MaxDepth=24}) as JsonObject
                 ?? throw new ArgumentException("Expected JSON object.");
-            return value;
         }
         catch(JsonException ex)
         {

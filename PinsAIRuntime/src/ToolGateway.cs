@@ -62,7 +62,7 @@ public sealed class ToolGateway
         {
             if (arguments["dither_every"]?.GetValue<double>() is > 32) throw new ArgumentException("NINA exposure-plan adapter limits dither_every to 32.");
             if (arguments.ContainsKey("template") == arguments.ContainsKey("exposures")) throw new ArgumentException("Choose exactly one target plan.");
-            if (arguments.ContainsKey("template") && (new[] { "slew_and_center", "start_guiding", "autofocus_at_start", "dither_every", "meridian_flip" }.Any(arguments.ContainsKey)))
+            if (arguments.ContainsKey("template") && new[] { "slew_and_center", "start_guiding", "autofocus_at_start", "dither_every", "meridian_flip" }.Any(arguments.ContainsKey))
                 throw new ArgumentException("Template forbids exposure-plan options.");
         }
         // ra/dec may be declared as anyOf with non-numeric variants. Only a JSON number passes
@@ -348,8 +348,7 @@ public sealed class ToolGateway
                 Validate(name, arguments); ValidateContext(name, arguments, context);
                 if (oldPreview.StateHash != StateDigest(context)) throw new ArgumentException("State changed during approval verification.");
             }
-            var envelope = await client.CallAsync(name, (JsonObject)arguments.DeepClone(), ct);
-            return Normalize(envelope);
+            return Normalize(await client.CallAsync(name, (JsonObject)arguments.DeepClone(), ct));
         }
         finally { calls.Release(); }
     }

@@ -29,7 +29,7 @@ public static class ToolResultText
         // Only the part before the first '-' or '_' is matched, so pt-BR and zh_CN map to pt and
         // zh. Lookup is case-sensitive, so EN or an empty locale falls back to English.
         var language = locale.Split('-', '_')[0];
-        var messages = (Text.GetValueOrDefault(language) ?? Text["en"]);
+        var messages = Text.GetValueOrDefault(language) ?? Text["en"];
         // The first true flag wins, so a result with both isError and requiresPolling reports
         // failure. A missing or null flag counts as false, and a value that is not a JSON boolean
         // makes GetValue throw.

@@ -100,7 +100,7 @@ public sealed class LocalApiTests(Rig rig)
         await using var runtime = new LlamaRuntime(configuration, Path.Combine(rig.Directory, "wrong"));
         var failure = await Assert.ThrowsAsync<AiUnavailableException>(() => runtime.LoadAsync());
         Assert.Equal("Model SHA256 verification failed.", failure.Message);
-        Assert.Equal(("failed", failure.Message, (int?)null), (runtime.Status.State, runtime.Status.Error, runtime.Status.ProcessId));
+        Assert.Equal(("failed", failure.Message, null), (runtime.Status.State, runtime.Status.Error, runtime.Status.ProcessId));
         Assert.Null(runtime.LoadedModel);
         Assert.Equal("Engine load failed: Model SHA256 verification failed.", runtime.Events.Recent(1)[0].Message);
     }

@@ -1,7 +1,6 @@
 using System.ComponentModel.Composition.Hosting;
 using System.Diagnostics;
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
